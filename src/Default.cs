@@ -14,7 +14,7 @@ namespace ImageCloudService
     public class Default
     {
         //测试
-         public static readonly String HOST = "http://imagehost.example";
+         public static readonly String HOST = System.Configuration.ConfigurationManager.AppSettings["ImageHost"] ?? "http://imagehost.example";
 
         //程序目录
         public static readonly String BASEPATH = AppDomain.CurrentDomain.BaseDirectory;

@@ -365,10 +365,11 @@ namespace ImageCloudService
           {
             //备用下载地址
             Ping p = new Ping();
-            PingReply r = p.Send("10.120.100.110", 1000);
+            string backupHost = System.Configuration.ConfigurationManager.AppSettings["RewriteBackupHost"];
+            PingReply r = p.Send(backupHost, 1000);
             if (r.Status == IPStatus.Success)
             {
-              isE = Common.PublicClass.NetDownloadFile("http://10.120.100.110:8888/rewrite.zip", pagpath + "rewrite.zip");
+              isE = Common.PublicClass.NetDownloadFile("http://" + backupHost + ":8888/rewrite.zip", pagpath + "rewrite.zip");
               if (!isE)
               {
                 Common.PublicClass.DownloadFile("http://mirror.downloads.example/most/rewrite.zip", pagpath + "rewrite.zip");

@@ -160,14 +160,14 @@ namespace ImageCloudService
                 _watcher.Path = Path.Combine(conf.ImagePath, conf.wPath);
                 _watcher.IncludeSubdirectories = true;
 
-                // LastAccess, Attributes and Security are in the filter, so one file can raise
-                // several Changed events, and each of them queues its own upload.
+                // Attributes and Security are in the filter, so one file can raise several Changed
+                // events, and each of them queues its own upload. LastAccess is not: the upload reads
+                // the file, which would raise another Changed event and upload it again, endlessly.
                 _watcher.NotifyFilter = NotifyFilters.FileName
                                      | NotifyFilters.DirectoryName
                                      | NotifyFilters.Attributes
                                      | NotifyFilters.Size
                                      | NotifyFilters.LastWrite
-                                     | NotifyFilters.LastAccess
                                      | NotifyFilters.CreationTime
                                      | NotifyFilters.Security;
                 //消息订阅

@@ -325,8 +325,7 @@ namespace ImageCloudService
 
         /// <summary>
         /// Handles a directory rename, and no sync list is touched. Names are trimmed as in
-        /// onrename, and fileRename receives the old name, the new name and the parent folder, in
-        /// that order.
+        /// onrename, and fileRename receives the parent folder, the old name and the new name.
         /// </summary>
         public void onfrename(Object o)
         {
@@ -353,7 +352,7 @@ namespace ImageCloudService
 
 
                 bool result = CloudUtil.fileRename(Default.ACCESSKEY, Default.SECRETKEY,
-                    conf.BucketName, oldName, newName,folderPath);
+                    conf.BucketName, folderPath, oldName, newName);
                 if (!result)
                 {
                     Util.log("云端重命名失败:" + e1.FullPath);

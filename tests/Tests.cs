@@ -171,7 +171,7 @@ namespace ImageCloudService.Tests
         {
             public void Start() { OnStart(null); }
             public void Command(int command) { OnCustomCommand(command); }
-            public void Stop() { OnStop(); }
+            public new void Stop() { OnStop(); }
         }
 
         [Test]

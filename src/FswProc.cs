@@ -309,7 +309,7 @@ namespace ImageCloudService
                     //获取修改时间作为云端修改时间
                     FileInfo info = new FileInfo(e1.FullPath);
                     Int64 editTime = info.LastWriteTime.ToBinary();
-                    Util.remove(folderInfo, e1.OldName, sync_info);
+                    Util.remove(folderInfo, oldName, sync_info);
                     Util.add(folderInfo, newName, editTime.ToString(), sync_info);
                 }
                 else

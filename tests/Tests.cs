@@ -116,7 +116,7 @@ namespace ImageCloudService.Tests
         }
 
         [Test]
-        public void WatcherStoresImagesAndRenamesThem()
+        public void WatcherStoresTheFolderImagesAndRedirects()
         {
             string name = bucket();
             File.WriteAllText(Path.Combine(folder, "a.jpg"), "a");
@@ -125,30 +125,37 @@ namespace ImageCloudService.Tests
             watcher.start();
             waitFor(() => File.Exists(Path.Combine(folder, ".htaccess")));
             Assert.That(HttpUtil.testUrl(stored(name, "a.jpg")) && HttpUtil.testUrl(stored(name, "b.png")), Is.True);
-            List<string> list = Util.getfolderInfo(Path.Combine(folder, ".imgacc"), name);
-            Assert.That(list, Does.Contain("a.jpg").And.Contain("b.png"));
-
-            File.Move(Path.Combine(folder, "a.jpg"), Path.Combine(folder, "c.jpg"));
-            waitFor(() => HttpUtil.testUrl(stored(name, "c.jpg")));
-            Assert.That(HttpUtil.testUrl(stored(name, "a.jpg")), Is.False);
+            Assert.That(Util.getfolderInfo(Path.Combine(folder, ".imgacc"), name), Does.Contain("a.jpg").And.Contain("b.png"));
+            Assert.That(File.ReadAllText(Path.Combine(folder, ".htaccess")), Does.Contain(stored(name, "$1")));
             watcher.stop();
             watcher.Dispose();
+            Assert.That(File.Exists(Path.Combine(folder, ".htaccess")), Is.False);
         }
 
+        /// <summary>
+        /// Mono raises no Renamed event on Linux, so the rename jobs get the event FileWatcher hands on.
+        /// </summary>
         [Test]
-        public void FolderRenameRenamesTheStoredFolder()
+        public void RenameJobsRenameFilesAndFoldersInTheStore()
         {
-            string name = bucket();
+            string name = bucket(), msg;
             Assert.That(CloudUtil.createBucket(Default.ACCESSKEY, Default.SECRETKEY, name), Is.True);
             Directory.CreateDirectory(Path.Combine(folder, "a", "new"));
-            File.WriteAllText(Path.Combine(folder, "a", "new", "x.jpg"), "x");
-            string msg;
-            CloudUtil.uploadFile(Default.ACCESSKEY, Default.SECRETKEY, name, Path.Combine(folder, "a", "new", "x.jpg"), "x.jpg", "a/old", out msg);
+            File.WriteAllText(Path.Combine(folder, "a", "new", "y.jpg"), "y");
+            CloudUtil.uploadFile(Default.ACCESSKEY, Default.SECRETKEY, name, Path.Combine(folder, "a", "new", "y.jpg"), "x.jpg", "a/old", out msg);
             FswProc proc = new FswProc();
             proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "" };
+            proc.sync_info = new object();
             proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, folder, "a/new", "a/old");
             proc.onfrename(null);
             Assert.That(HttpUtil.testUrl(stored(name, "a/new/x.jpg")), Is.True);
+
+            proc.folderInfo = new List<string>();
+            Util.add(proc.folderInfo, "x.jpg", "1", proc.sync_info);
+            proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, folder, "a/new/y.jpg", "a/new/x.jpg");
+            proc.onrename(null);
+            Assert.That(HttpUtil.testUrl(stored(name, "a/new/y.jpg")) && !HttpUtil.testUrl(stored(name, "a/new/x.jpg")), Is.True);
+            Assert.That(proc.folderInfo, Does.Contain("y.jpg").And.Not.Contain("x.jpg"));
         }
 
         [Test]

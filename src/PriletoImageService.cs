@@ -41,21 +41,13 @@ namespace ImageCloudService
 
         protected override void OnStop()
         {
-            lock (watchers)
-            {
-                foreach (FileWatcher watcher in watchers.Values)
-                {
-                    watcher.stop();
-                    watcher.Dispose();
-                }
-                watchers.Clear();
-            }
+            stopWatchers(true);
         }
 
         protected override void OnCustomCommand(int command)
         {
             if (command == 130) startWatchers();
-            else if (command == 140) stopWatchers();
+            else if (command == 140) stopWatchers(false);
         }
 
         /// <summary>
@@ -80,14 +72,14 @@ namespace ImageCloudService
         }
 
         /// <summary>
-        /// Stops and disposes the watchers whose site is no longer enabled.
+        /// Stops and disposes every watcher, or those whose site is no longer enabled.
         /// </summary>
-        private void stopWatchers()
+        private void stopWatchers(bool all)
         {
             lock (watchers)
             {
                 List<string> enabled = new List<string>();
-                foreach (T_Site site in BLLSiteClass.GetSiteList())
+                foreach (T_Site site in all ? new List<T_Site>() : BLLSiteClass.GetSiteList())
                 {
                     if (site.isicc == "true") enabled.Add(site.sitepath);
                 }

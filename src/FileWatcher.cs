@@ -3,8 +3,8 @@
  * files into FswProc jobs on the thread pool. start makes sure the bucket exists, then enables
  * events, queues the full sync and starts a five-minute flush timer; stop removes the redirect,
  * disables events and saves the caches. Each folder's .imgacc list is loaded once into infodict
- * and shared with the jobs, all under sync_info. The timer writes the lists back and clears the
- * dictionary, so they are reloaded from disk.
+ * and shared with the jobs, all under sync_info. The timer writes the lists back and keeps them,
+ * so a job that still holds one is saved by the next flush.
  */
 using Common;
 using DAL;
@@ -92,7 +92,6 @@ namespace ImageCloudService
         /// <summary>
         /// Runs on a timer thread every 300000 ms, which is 5 minutes. While it holds sync_info,
         /// each cached list is written to its .imgacc path with a new object as the lock argument.
-        /// The dictionary is then cleared, so the next getinfo reads the file again.
         /// </summary>
         public void fulshtimer(object sender, ElapsedEventArgs e)
         {
@@ -103,7 +102,6 @@ namespace ImageCloudService
                 {
                     Util.fulshInfo(infodict[path], path, conf.BucketName, obj);
                 }
-                infodict.Clear();
             }
             GC.Collect();
         }
@@ -266,7 +264,7 @@ namespace ImageCloudService
         }
         /// <summary>
         /// Disposes the timer if start made one, removes the redirect for the watched folder and
-        /// saves every cached list. Unlike the timer, it does not clear infodict.
+        /// saves every cached list.
         /// </summary>
         public void stop()
         {
@@ -313,7 +311,8 @@ namespace ImageCloudService
         /// <summary>
         /// For a new image file, only loads its folder cache and marks the path in creatting; the
         /// upload is queued from the Changed event. A new directory is created in the bucket from
-        /// its forward-slash name and parent part, for example "a/b" with parent "a".
+        /// its forward-slash name under wPath and parent part, for example "img/a/b" with parent
+        /// "img/a".
         /// </summary>
         private void _watcher_Created(object sender, FileSystemEventArgs e)
         {
@@ -338,7 +337,7 @@ namespace ImageCloudService
                     else if (Directory.Exists(e.FullPath))
                     {
                         //新建文件夹
-                        string pathtofiles = e.Name.Replace(@"\", "/");
+                        string pathtofiles = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e.Name.Replace(@"\", "/");
                         string parenfolderPath = string.Empty;
                         if (pathtofiles.Contains("/"))
                         {
@@ -447,6 +446,7 @@ namespace ImageCloudService
                 if (str != null)
                 {
                     intVersion = Convert.ToInt32(str.GetValue("majorversion", -1));
+                    str.Close();
                 }
             }
             catch (Exception ex) { Util.log(ex.Message); }

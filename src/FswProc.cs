@@ -13,6 +13,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Text;
 
 namespace ImageCloudService
@@ -52,11 +53,11 @@ namespace ImageCloudService
         public Compiled compiled;
 
         /// <summary>
-        /// Handles a Changed event. The relative name is switched to forward slashes and split at
-        /// the last slash: with wPath "img" and Name "a\b\c.jpg", folderPath becomes "img/a/b" and
-        /// fileName becomes "c.jpg". A name without a slash leaves folderPath empty, so wPath is
-        /// not prefixed in that case. A result of 0 records the file and refreshes its URL; any
-        /// other result goes to the retry file.
+        /// Handles a Changed event. The relative name is switched to forward slashes, prefixed with
+        /// wPath and split at the last slash: with wPath "img" and Name "a\b\c.jpg", folderPath
+        /// becomes "img/a/b" and fileName becomes "c.jpg"; Name "c.jpg" gives folderPath "img".
+        /// A result of 0 records the file and refreshes its URL; any other result goes to the
+        /// retry file.
         /// </summary>
         public void oncreate(object o)
         {
@@ -66,12 +67,12 @@ namespace ImageCloudService
                 if (e == null) return;
                 if (folderInfo == null) return;
                 FileSystemEventArgs e1 = (FileSystemEventArgs)e;
-                String fileName = e1.Name.Replace(@"\", "/");
+                String fileName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
                 string folderPath = string.Empty;
                 if (fileName.Contains("/"))
                 {
                     int n = fileName.LastIndexOf('/');
-                    folderPath = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + fileName.Substring(0, n);
+                    folderPath = fileName.Substring(0, n);
                     fileName = fileName.Substring(n + 1);
                 }
 
@@ -110,11 +111,11 @@ namespace ImageCloudService
                         string url = null;
                         if (band != null)
                         {
-                            url = string.Format("http://{0}/{1}{2}", band, folderPath, fileName);
+                            url = string.Format("http://{0}/{1}{2}", band, folderPath == "" ? "" : folderPath + "/", fileName);
                         }
                         else
                         {
-                            url = string.Format("http://{0}.imagehost.example/{0}/{1}{2}", conf.BucketName, folderPath, fileName);
+                            url = string.Format("http://{0}.imagehost.example/{0}/{1}{2}", conf.BucketName, folderPath == "" ? "" : folderPath + "/", fileName);
 
                         }
                         string refreshRes = CloudUtil.refreshUrl(url);
@@ -144,9 +145,8 @@ namespace ImageCloudService
         }
 
         /// <summary>
-        /// Follows the same flow as oncreate, with three differences: folderPath is the event
-        /// folder without the wPath prefix, the path leaves creatting before the result is logged,
-        /// and a successful upload is not logged.
+        /// Follows the same flow as oncreate, with two differences: the path leaves creatting
+        /// before the result is logged, and a successful upload is not logged.
         /// </summary>
         public void onsavedata(object o)
         {
@@ -156,7 +156,7 @@ namespace ImageCloudService
                 if (e == null) return;
                 if (folderInfo == null) return;
                 FileSystemEventArgs e1 = (FileSystemEventArgs)e;
-                String fileName = e1.Name.Replace(@"\", "/");
+                String fileName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
                 string folderPath = string.Empty;
                 if (fileName.Contains("/"))
                 {
@@ -191,11 +191,11 @@ namespace ImageCloudService
                         string url = null;
                         if (band != null)
                         {
-                            url = string.Format("http://{0}/{1}{2}", band, folderPath, fileName);
+                            url = string.Format("http://{0}/{1}{2}", band, folderPath == "" ? "" : folderPath + "/", fileName);
                         }
                         else
                         {
-                            url = string.Format("http://{0}.imagehost.example/{0}/{1}{2}", conf.BucketName, folderPath, fileName);
+                            url = string.Format("http://{0}.imagehost.example/{0}/{1}{2}", conf.BucketName, folderPath == "" ? "" : folderPath + "/", fileName);
 
                         }
 
@@ -230,9 +230,10 @@ namespace ImageCloudService
         /// already occurs anywhere in the file. If the read fails, for example because the file
         /// does not exist yet, the error is logged and the line is still appended, since
         /// FileMode.Append creates a missing file. Text is encoded with Encoding.Default. Errors
-        /// are logged and never thrown.
+        /// are logged and never thrown. Pool threads write it one at a time.
         /// </summary>
-        private void saveUpload(string saveres)
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        private static void saveUpload(string saveres)
        {
             Common.PublicClass.log("图片上传异常后等待手动刷新配置信息地址：" + Default.BASEPATH + "\\waitUpload.txt");
             try
@@ -270,10 +271,10 @@ namespace ImageCloudService
         }
 
         /// <summary>
-        /// Handles a file rename. folderPath comes from the new name only, and both names are cut
-        /// to their last segment, so "a\old.jpg" to "a\new.jpg" renames old.jpg to new.jpg in
-        /// folder "a". On success the sync list drops the old entry and gains the new name with the
-        /// file's current write time. On failure only a log line is written, and nothing goes to
+        /// Handles a file rename. folderPath comes from the new name, prefixed with wPath as in
+        /// oncreate, and both names are cut to their last segment, so "a\old.jpg" to "a\new.jpg"
+        /// with wPath "img" renames old.jpg to new.jpg in folder "img/a". On success the sync list
+        /// drops the old entry and gains the new name with the file's current write time. On failure only a log line is written, and nothing goes to
         /// the retry file.
         /// </summary>
         public void onrename(Object o)
@@ -284,7 +285,7 @@ namespace ImageCloudService
                 if (folderInfo == null) return;
                 RenamedEventArgs e1 = (RenamedEventArgs)e;
                 String oldName = e1.OldName.Replace(@"\", "/");
-                String newName = e1.Name.Replace(@"\", "/");
+                String newName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
 
                 string folderPath = string.Empty;
                 if (newName.Contains("/"))
@@ -334,7 +335,7 @@ namespace ImageCloudService
                 if (e == null) return;
                 RenamedEventArgs e1 = (RenamedEventArgs)e;
                 String oldName = e1.OldName.Replace(@"\", "/");
-                String newName = e1.Name.Replace(@"\", "/");
+                String newName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
 
                 string folderPath = string.Empty;
                 if (newName.Contains("/"))
@@ -435,10 +436,11 @@ namespace ImageCloudService
             // For each directory, files that pass compiled are checked against that folder's
             // .imgacc list. A file whose name and write time are not listed is uploaded and added;
             // a listed file is uploaded again only if its public URL fails HttpUtil.testUrl. The
-            // return value is re from the last upload tried here: 0 if none was needed and 1 if
-            // this directory threw. Results of the recursive calls are ignored, so only the start
-            // directory decides what initupload sees.
+            // return value is 0 when every upload tried here and below succeeded or none was
+            // needed, 999 when storage is full, 1 when a directory threw, and otherwise the result
+            // of a failed upload.
             int re = 0;
+            int failed = 0;
             try
             {
                 FileInfo[] localfileslist = fdir.GetFiles();
@@ -497,6 +499,7 @@ namespace ImageCloudService
                                 Util.log("上传失败：" + fs.FullName);                               
 
                                  saveUpload(linfo);
+                                 failed = re;
                             }
                             // A file uploaded just now skips the URL check below.
                             continue;
@@ -537,6 +540,7 @@ namespace ImageCloudService
                             Util.log("上传失败：" + fs.FullName);
                             
                             saveUpload(infoLine);
+                            failed = re;
                             }
                         }
 
@@ -570,16 +574,16 @@ namespace ImageCloudService
 
                 }
 
-                // recurse on subdirs.  Again, ignore
-                // errors.
+                // recurse on subdirs.
                 DirectoryInfo[] dirslist = fdir.GetDirectories();
                 // Sub-directories are walked after the files, depth first. Each call catches its
-                // own errors, so an unreadable folder is logged and skipped.
+                // own errors, so an unreadable folder is logged, skipped and counted as failed.
                 if (dirslist != null && dirslist.Length > 0)
                 {
                     foreach (DirectoryInfo ds in fdir.GetDirectories())
                     {
-                        ansy_all_to_cloud(ds);
+                        int sub = ansy_all_to_cloud(ds);
+                        if (sub != 0) failed = sub;
                     }
 
                 }
@@ -591,7 +595,7 @@ namespace ImageCloudService
                 Util.log(string.Format("目录检索错误:{0}", ex.ToString()));
                 return 1;
             }
-            return re;
+            return failed;
         }
 
     }

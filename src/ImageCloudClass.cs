@@ -149,6 +149,7 @@ namespace ImageCloudService
         if (key != null)
         {
           int majorversion = Convert.ToInt32(key.GetValue("majorversion", -1));
+          key.Close();
           if (majorversion > 6)
           {
             Common.PublicClass.log("进入IIS7");
@@ -264,17 +265,21 @@ namespace ImageCloudService
                 {
                   SavePath = rk.GetValue("DisplayIcon").ToString();
                   SavePath = SavePath.Substring(0, SavePath.LastIndexOf("\\"));
+                  rk.Close();
                   break;
                 }
               }
+              rk.Close();
             }
           }
           catch (Exception connExp)
           {
             Common.PublicClass.log(connExp.ToString() + "," + connExp.StackTrace);
+            rk2.Close();
             return connExp.Message.ToString();
           }
           rk2.Close();
+          if (SavePath == null) return "未找到ISAPI_Rewrite安装目录";
           try
           {//替换文件
             if (System.IO.File.Exists(SavePath + "\\ISAPI_Rewrite.dll"))
@@ -319,7 +324,7 @@ namespace ImageCloudService
               rewrite.InvokeSet("FilterDescription", new object[] { "ISAPI_Rewrite v3.0" });
               rewrite.CommitChanges();
 
-              sites.InvokeSet("FilterLoadOrder", new object[] { "ISAPI_Rewrite3" });
+              sites.InvokeSet("FilterLoadOrder", new object[] { (sites.InvokeGet("FilterLoadOrder") + ",ISAPI_Rewrite").TrimStart(',') });
               sites.CommitChanges();
               cmd = new string[] { "iisreset" };
               Common.PublicClass.Cmd(cmd);

@@ -138,24 +138,70 @@ namespace ImageCloudService.Tests
         [Test]
         public void RenameJobsRenameFilesAndFoldersInTheStore()
         {
-            string name = bucket(), msg;
+            string name = bucket(), msg, img = Path.Combine(folder, "img");
             Assert.That(CloudUtil.createBucket(Default.ACCESSKEY, Default.SECRETKEY, name), Is.True);
-            Directory.CreateDirectory(Path.Combine(folder, "a", "new"));
-            File.WriteAllText(Path.Combine(folder, "a", "new", "y.jpg"), "y");
-            CloudUtil.uploadFile(Default.ACCESSKEY, Default.SECRETKEY, name, Path.Combine(folder, "a", "new", "y.jpg"), "x.jpg", "a/old", out msg);
+            Directory.CreateDirectory(Path.Combine(img, "a", "new"));
+            File.WriteAllText(Path.Combine(img, "a", "new", "y.jpg"), "y");
+            CloudUtil.uploadFile(Default.ACCESSKEY, Default.SECRETKEY, name, Path.Combine(img, "a", "new", "y.jpg"), "x.jpg", "img/a/old", out msg);
             FswProc proc = new FswProc();
-            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "" };
+            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "img" };
             proc.sync_info = new object();
-            proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, folder, "a/new", "a/old");
+            proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, img, "a/new", "a/old");
             proc.onfrename(null);
-            Assert.That(HttpUtil.testUrl(stored(name, "a/new/x.jpg")), Is.True);
+            Assert.That(HttpUtil.testUrl(stored(name, "img/a/new/x.jpg")), Is.True);
 
             proc.folderInfo = new List<string>();
             Util.add(proc.folderInfo, "x.jpg", "1", proc.sync_info);
-            proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, folder, "a/new/y.jpg", "a/new/x.jpg");
+            proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, img, "a/new/y.jpg", "a/new/x.jpg");
             proc.onrename(null);
-            Assert.That(HttpUtil.testUrl(stored(name, "a/new/y.jpg")) && !HttpUtil.testUrl(stored(name, "a/new/x.jpg")), Is.True);
+            Assert.That(HttpUtil.testUrl(stored(name, "img/a/new/y.jpg")) && !HttpUtil.testUrl(stored(name, "img/a/new/x.jpg")), Is.True);
             Assert.That(proc.folderInfo, Does.Contain("y.jpg").And.Not.Contain("x.jpg"));
+        }
+
+        /// <summary>
+        /// Files at the root and in sub-folders of wPath land under wPath, and the refreshed URL is the stored one.
+        /// </summary>
+        [Test]
+        public void UploadJobsStoreUnderWPathAndRefreshTheStoredUrl()
+        {
+            string name = bucket(), img = Path.Combine(folder, "img");
+            Assert.That(CloudUtil.createBucket(Default.ACCESSKEY, Default.SECRETKEY, name), Is.True);
+            Directory.CreateDirectory(Path.Combine(img, "a"));
+            foreach (string file in new[] { "r.jpg", "a/c.jpg", "a/d.jpg" }) File.WriteAllText(Path.Combine(img, file), file);
+            FswProc proc = new FswProc();
+            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "img" };
+            proc.folderInfo = new List<string>();
+            proc.sync_info = new object();
+            proc.e = new FileSystemEventArgs(WatcherChangeTypes.Changed, img, "r.jpg");
+            proc.oncreate(null);
+            proc.e = new FileSystemEventArgs(WatcherChangeTypes.Changed, img, "a/c.jpg");
+            proc.oncreate(null);
+            proc.e = new FileSystemEventArgs(WatcherChangeTypes.Changed, img, "a/d.jpg");
+            proc.onsavedata(null);
+            Assert.That(HttpUtil.testUrl(stored(name, "img/r.jpg")) && HttpUtil.testUrl(stored(name, "img/a/d.jpg")), Is.True);
+            string log = File.ReadAllText(Path.Combine(Default.LOGPATH, DateTime.Now.ToString("yyyyMMdd") + ".log"));
+            Assert.That(log, Does.Contain("图片[" + Path.Combine(img, "a/c.jpg") + "]上传成功，自动刷新图片缓存：refreshed"));
+        }
+
+        [Test]
+        public void FullSyncFailingInASubFolderLeavesTheRedirectOff()
+        {
+            string name = bucket(), msg;
+            Assert.That(CloudUtil.createBucket(Default.ACCESSKEY, Default.SECRETKEY, name), Is.True);
+            File.WriteAllText(Path.Combine(folder, "a.jpg"), "a");
+            CloudUtil.uploadFile(Default.ACCESSKEY, Default.SECRETKEY, name, Path.Combine(folder, "a.jpg"), "sub", "", out msg);
+            Directory.CreateDirectory(Path.Combine(folder, "sub"));
+            File.WriteAllText(Path.Combine(folder, "sub", "x.jpg"), "x");
+            DbHelper.Execute("INSERT INTO t_site (sitepath, bucketname) VALUES (@p0, @p1)", folder, name);
+            ConfEnty conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "" };
+            FswProc proc = new FswProc();
+            proc.conf = conf;
+            proc.sync_info = new object();
+            proc.compiled = new FileWatcher(conf).compiled;
+            proc.initupload(null);
+            Assert.That(HttpUtil.testUrl(stored(name, "a.jpg")) && !HttpUtil.testUrl(stored(name, "sub/x.jpg")), Is.True);
+            Assert.That(File.Exists(Path.Combine(folder, ".htaccess")), Is.False);
+            Assert.That(BLLSiteClass.GetSiteBySitePath(folder)[0].iccs, Is.EqualTo("未成功"));
         }
 
         [Test]

@@ -337,7 +337,7 @@ namespace ImageCloudService
                     else if (Directory.Exists(e.FullPath))
                     {
                         //新建文件夹
-                        string pathtofiles = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e.Name.Replace(@"\", "/");
+                        string pathtofiles = Util.cloudPath(conf, e.Name);
                         string parenfolderPath = string.Empty;
                         if (pathtofiles.Contains("/"))
                         {

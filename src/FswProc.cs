@@ -67,7 +67,7 @@ namespace ImageCloudService
                 if (e == null) return;
                 if (folderInfo == null) return;
                 FileSystemEventArgs e1 = (FileSystemEventArgs)e;
-                String fileName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
+                String fileName = Util.cloudPath(conf, e1.Name);
                 string folderPath = string.Empty;
                 if (fileName.Contains("/"))
                 {
@@ -156,7 +156,7 @@ namespace ImageCloudService
                 if (e == null) return;
                 if (folderInfo == null) return;
                 FileSystemEventArgs e1 = (FileSystemEventArgs)e;
-                String fileName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
+                String fileName = Util.cloudPath(conf, e1.Name);
                 string folderPath = string.Empty;
                 if (fileName.Contains("/"))
                 {
@@ -285,7 +285,7 @@ namespace ImageCloudService
                 if (folderInfo == null) return;
                 RenamedEventArgs e1 = (RenamedEventArgs)e;
                 String oldName = e1.OldName.Replace(@"\", "/");
-                String newName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
+                String newName = Util.cloudPath(conf, e1.Name);
 
                 string folderPath = string.Empty;
                 if (newName.Contains("/"))
@@ -335,7 +335,7 @@ namespace ImageCloudService
                 if (e == null) return;
                 RenamedEventArgs e1 = (RenamedEventArgs)e;
                 String oldName = e1.OldName.Replace(@"\", "/");
-                String newName = (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/") + "/") + e1.Name.Replace(@"\", "/");
+                String newName = Util.cloudPath(conf, e1.Name);
 
                 string folderPath = string.Empty;
                 if (newName.Contains("/"))

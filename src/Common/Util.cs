@@ -78,9 +78,16 @@ namespace Common
         public static void setRedict(ConfEnty conf, string host)
         {
             string folder = Path.Combine(conf.ImagePath, conf.wPath);
-            string relative = string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/").Trim('/') + "/";
             File.WriteAllText(Path.Combine(folder, ".htaccess"), string.Format(
-                "RewriteEngine on\r\nRewriteRule ^(.*\\.(?:{0}))$ http://{1}/{2}$1 [NC,R=302,L]\r\n", Default.ETCS, host, relative));
+                "RewriteEngine on\r\nRewriteRule ^(.*\\.(?:{0}))$ http://{1}/{2}$1 [NC,R=302,L]\r\n", Default.ETCS, host, cloudPath(conf)));
+        }
+
+        /// <summary>
+        /// A name relative to the watched folder as the store names it: forward slashes, under wPath.
+        /// </summary>
+        public static string cloudPath(ConfEnty conf, string name = "")
+        {
+            return (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/").Trim('/') + "/") + name.Replace(@"\", "/");
         }
 
         public static void stopRedict(string folder)

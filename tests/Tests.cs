@@ -44,6 +44,15 @@ namespace ImageCloudService.Tests
             Assert.That(done(), Is.True);
         }
 
+        private FswProc job(string name, string wPath)
+        {
+            FswProc proc = new FswProc();
+            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = wPath };
+            proc.folderInfo = new List<string>();
+            proc.sync_info = new object();
+            return proc;
+        }
+
         private static void bind(string access, string secret, string uname)
         {
             DbHelper.Execute("UPDATE t_systemset SET sys_access = @p0, sys_secret = @p1, clouduname = @p2 WHERE id = 'sys1001'", access, secret, uname);
@@ -143,14 +152,11 @@ namespace ImageCloudService.Tests
             Directory.CreateDirectory(Path.Combine(img, "a", "new"));
             File.WriteAllText(Path.Combine(img, "a", "new", "y.jpg"), "y");
             CloudUtil.uploadFile(Default.ACCESSKEY, Default.SECRETKEY, name, Path.Combine(img, "a", "new", "y.jpg"), "x.jpg", "img/a/old", out msg);
-            FswProc proc = new FswProc();
-            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "img" };
-            proc.sync_info = new object();
+            FswProc proc = job(name, "img");
             proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, img, "a/new", "a/old");
             proc.onfrename(null);
             Assert.That(HttpUtil.testUrl(stored(name, "img/a/new/x.jpg")), Is.True);
 
-            proc.folderInfo = new List<string>();
             Util.add(proc.folderInfo, "x.jpg", "1", proc.sync_info);
             proc.e = new RenamedEventArgs(WatcherChangeTypes.Renamed, img, "a/new/y.jpg", "a/new/x.jpg");
             proc.onrename(null);
@@ -168,10 +174,7 @@ namespace ImageCloudService.Tests
             Assert.That(CloudUtil.createBucket(Default.ACCESSKEY, Default.SECRETKEY, name), Is.True);
             Directory.CreateDirectory(Path.Combine(img, "a"));
             foreach (string file in new[] { "r.jpg", "a/c.jpg", "a/d.jpg" }) File.WriteAllText(Path.Combine(img, file), file);
-            FswProc proc = new FswProc();
-            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "img" };
-            proc.folderInfo = new List<string>();
-            proc.sync_info = new object();
+            FswProc proc = job(name, "img");
             proc.e = new FileSystemEventArgs(WatcherChangeTypes.Changed, img, "r.jpg");
             proc.oncreate(null);
             proc.e = new FileSystemEventArgs(WatcherChangeTypes.Changed, img, "a/c.jpg");
@@ -193,11 +196,8 @@ namespace ImageCloudService.Tests
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
             File.WriteAllText(Path.Combine(folder, "sub", "x.jpg"), "x");
             DbHelper.Execute("INSERT INTO t_site (sitepath, bucketname) VALUES (@p0, @p1)", folder, name);
-            ConfEnty conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "" };
-            FswProc proc = new FswProc();
-            proc.conf = conf;
-            proc.sync_info = new object();
-            proc.compiled = new FileWatcher(conf).compiled;
+            FswProc proc = job(name, "");
+            proc.compiled = new FileWatcher(proc.conf).compiled;
             proc.initupload(null);
             Assert.That(HttpUtil.testUrl(stored(name, "a.jpg")) && !HttpUtil.testUrl(stored(name, "sub/x.jpg")), Is.True);
             Assert.That(File.Exists(Path.Combine(folder, ".htaccess")), Is.False);
@@ -210,10 +210,7 @@ namespace ImageCloudService.Tests
             string name = bucket();
             File.WriteAllText(Path.Combine(folder, "w.jpg"), "w");
             Default.SECRETKEY = "wrong";
-            FswProc proc = new FswProc();
-            proc.conf = new ConfEnty { BucketName = name, ImagePath = folder, wPath = "" };
-            proc.folderInfo = new List<string>();
-            proc.sync_info = new object();
+            FswProc proc = job(name, "");
             proc.e = new FileSystemEventArgs(WatcherChangeTypes.Changed, folder, "w.jpg");
             proc.oncreate(null);
             Assert.That(proc.folderInfo, Is.Empty);

@@ -21,11 +21,11 @@ namespace ImageCloudService
   {
     public static string randomNameWithCreate(string siteName = "")
     {
-      string[] strArray = rdaccKey();
-      if (strArray != null)
+      string[] account = rdaccKey();
+      if (account != null)
       {
-        string akid = strArray[0];
-        string sk = strArray[1];
+        string akid = account[0];
+        string sk = account[1];
         return Common.CloudUtil.randomNameWithCreate(akid, sk, new string[] { siteName });
       }
       return "0|您还没有登录,不能进行这个操作";
@@ -37,10 +37,10 @@ namespace ImageCloudService
     public static string EXEPATH = AppDomain.CurrentDomain.BaseDirectory + "ImageCloudService.exe";
     public static string[] rdaccKey()
     {
-      string[] strArray = readBind();
-      if (strArray.Length > 2)
+      string[] account = readBind();
+      if (account.Length > 2)
       {
-        return strArray;
+        return account;
       }
       return null;
     }
@@ -116,12 +116,12 @@ namespace ImageCloudService
       List<string> list = new List<string>();
       try
       {
-        T_SystemSet entityByID = BLL.BLLSystemSetClass.GetEntityByID("sys1001");
-        if (!(string.IsNullOrEmpty(entityByID.sys_access) || string.IsNullOrEmpty(entityByID.sys_secret) || string.IsNullOrEmpty(entityByID.clouduname)))
+        T_SystemSet account = BLL.BLLSystemSetClass.GetEntityByID("sys1001");
+        if (!(string.IsNullOrEmpty(account.sys_access) || string.IsNullOrEmpty(account.sys_secret) || string.IsNullOrEmpty(account.clouduname)))
         {
-          list.Add(entityByID.sys_access);
-          list.Add(entityByID.sys_secret);
-          list.Add(entityByID.clouduname);
+          list.Add(account.sys_access);
+          list.Add(account.sys_secret);
+          list.Add(account.clouduname);
         }
       }
       catch
@@ -153,11 +153,10 @@ namespace ImageCloudService
           if (majorversion > 6)
           {
             Common.PublicClass.log("进入IIS7");
-            bool flag = false;
+            bool hasRedirectModule = false;
             try
             {
-              ServerManager serverManager = new ServerManager();
-              try
+              using (ServerManager serverManager = new ServerManager())
               {
                 Configuration applicationHostConfiguration = serverManager.GetApplicationHostConfiguration();
                 ConfigurationSection section = applicationHostConfiguration.GetSection("system.webServer/globalModules");
@@ -166,25 +165,18 @@ namespace ImageCloudService
                 {
                   if (element["name"].ToString() == "HttpRedirectionModule")
                   {
-                    flag = true;
+                    hasRedirectModule = true;
                     break;
                   }
-                }
-              }
-              finally
-              {
-                if (serverManager != null)
-                {
-                  serverManager.Dispose();
                 }
               }
             }
             catch (Exception ex)
             {
-              flag = false;
+              hasRedirectModule = false;
               Common.PublicClass.log("加速引发异常：" + ex.Message.ToString());
             }
-            if (!flag)
+            if (!hasRedirectModule)
             {
               cmd = new string[] { "start /w pkgmgr /norestart /iu:IIS-HttpRedirect" };
               Common.PublicClass.Cmd(cmd);
@@ -195,49 +187,48 @@ namespace ImageCloudService
             Common.PublicClass.log("进入IIS6");
             try
             {
-              DirectoryEntry entry = new DirectoryEntry("IIS://localhost/W3SVC/Filters");
-              DirectoryEntry entry2 = null;
-              foreach (DirectoryEntry entry3 in entry.Children)
+              DirectoryEntry filters = new DirectoryEntry("IIS://localhost/W3SVC/Filters");
+              DirectoryEntry rewrite = null;
+              foreach (DirectoryEntry filter in filters.Children)
               {
                 Common.PublicClass.log("进入循环判断");
-                if (entry3.SchemaClassName == "IIsFilter")
+                if (filter.SchemaClassName == "IIsFilter")
                 {
                   Common.PublicClass.log("进入循环判断IIsFilter");
-                  if (entry3.Name == "ISAPI_Rewrite3")
+                  if (filter.Name == "ISAPI_Rewrite3")
                   {
-                    entry2 = entry3;
-                    Common.PublicClass.log("rewrite:" + entry2.ToString());
+                    rewrite = filter;
+                    Common.PublicClass.log("rewrite:" + rewrite.ToString());
                   }
                 }
               }
-              if (entry2 == null)
+              if (rewrite == null)
               {
                 installRewrite(obj.ToString());
               }
             }
-            catch (Exception exception2)
+            catch (Exception ex)
             {
-              Common.PublicClass.log(exception2.ToString() + "," + exception2.StackTrace);
+              Common.PublicClass.log(ex.ToString() + "," + ex.StackTrace);
             }
           }
         }
       }
-      catch (Exception exception3)
+      catch (Exception ex)
       {
-        Common.PublicClass.log(exception3.ToString() + "," + exception3.StackTrace);
+        Common.PublicClass.log(ex.ToString() + "," + ex.StackTrace);
       }
       finally
       {
         runiisredirect = false;
       }
     }
-    private static string installRewrite(string wpath)
+    private static string installRewrite(string sWebPath)
     {
-      string sWebPath = wpath;
       Common.PublicClass.log("进入判断安装,path:"+ sWebPath);
       GetIISRewrite(sWebPath);
 
-      string fileiisex = (sWebPath + "rewrite\\ISAPI_Rewrite3_0104.msi");
+      string fileiisex = sWebPath + "rewrite\\ISAPI_Rewrite3_0104.msi";
       if (System.IO.File.Exists(fileiisex))
       {
         string[] cmd = new string[]{
@@ -362,11 +353,9 @@ namespace ImageCloudService
         }
         if (!System.IO.Directory.Exists(pagpath + "rewrite\\") && !System.IO.File.Exists(pagpath + "rewrite.zip"))
         {
-          bool isE = false;
-          bool isE2 = false;
           //下载压缩包
-          isE2 = Common.PublicClass.NetDownloadFile("http://servermanager.downloads.example/servermanager/most/rewrite.zip", pagpath + "rewrite.zip");
-          if (!isE2)
+          bool downloaded = Common.PublicClass.NetDownloadFile("http://servermanager.downloads.example/servermanager/most/rewrite.zip", pagpath + "rewrite.zip");
+          if (!downloaded)
           {
             //备用下载地址
             Ping p = new Ping();
@@ -374,8 +363,8 @@ namespace ImageCloudService
             PingReply r = p.Send(backupHost, 1000);
             if (r.Status == IPStatus.Success)
             {
-              isE = Common.PublicClass.NetDownloadFile("http://" + backupHost + ":8888/rewrite.zip", pagpath + "rewrite.zip");
-              if (!isE)
+              bool backupDownloaded = Common.PublicClass.NetDownloadFile("http://" + backupHost + ":8888/rewrite.zip", pagpath + "rewrite.zip");
+              if (!backupDownloaded)
               {
                 Common.PublicClass.DownloadFile("http://mirror.downloads.example/most/rewrite.zip", pagpath + "rewrite.zip");
               }
@@ -386,8 +375,8 @@ namespace ImageCloudService
             }
           }
           //zip压缩包解压到指定的目录
-          bool isZipE = Common.ZipClass.UnZip(pagpath + "rewrite.zip", pagpath + "rewrite\\");
-          if (isZipE)
+          bool unzipped = Common.ZipClass.UnZip(pagpath + "rewrite.zip", pagpath + "rewrite\\");
+          if (unzipped)
           {
             try
             {
@@ -437,13 +426,13 @@ namespace ImageCloudService
       string content = getXml(num);
       if (content != "")
       {
-        string[] strArray = content.ToString().Split(new char[] { ',' });
-        int[] numArray = stringToInt(strArray);
-        numArray[start]=numArray[start]+1;
+        string[] parts = content.Split(new char[] { ',' });
+        int[] counts = stringToInt(parts);
+        counts[start]=counts[start]+1;
         content = "";
-        for (int i = 0; i < numArray.Length; i++)
+        for (int i = 0; i < counts.Length; i++)
         {
-          content = content + numArray[i] + ",";
+          content = content + counts[i] + ",";
         }
         saveXml(num, content.Substring(0, content.Length - 1));
       }
@@ -566,8 +555,7 @@ namespace ImageCloudService
       {
         runiisredirect = true;
         //IIS支持rewrite
-        Thread myThread;
-        myThread = new Thread(new ParameterizedThreadStart(setIISRedirect));
+        Thread myThread = new Thread(new ParameterizedThreadStart(setIISRedirect));
         myThread.Start(System.AppDomain.CurrentDomain.BaseDirectory);
       }
       try

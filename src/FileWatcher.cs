@@ -91,16 +91,15 @@ namespace ImageCloudService
 
         /// <summary>
         /// Runs on a timer thread every 300000 ms, which is 5 minutes. While it holds sync_info,
-        /// each cached list is written to its .imgacc path with a new object as the lock argument.
+        /// each cached list is written to its .imgacc path.
         /// </summary>
         public void fulshtimer(object sender, ElapsedEventArgs e)
         {
             lock (sync_info)
             {
-                Object obj = new Object();
                 foreach (string path in infodict.Keys)
                 {
-                    Util.fulshInfo(infodict[path], path, conf.BucketName, obj);
+                    Util.fulshInfo(infodict[path], path, conf.BucketName, sync_info);
                 }
             }
             GC.Collect();
@@ -128,8 +127,6 @@ namespace ImageCloudService
             }
         }
 
-        int num = 1;
-        String code = null;
         /// <summary>
         /// Sets up the watcher but leaves events off until start. A failure is only logged, so the
         /// object can be left with _watcher or regex null.
@@ -189,7 +186,6 @@ namespace ImageCloudService
         /// </summary>
         private string getFolder(string fullpath,string name)
         {
-            string folder = string.Empty;
             if (name.Contains("\\"))
             {
                 int k=name.LastIndexOf('\\');
@@ -285,10 +281,9 @@ namespace ImageCloudService
             //保存最后变化的文件贮存
             lock (sync_info)
             {
-                Object obj = new Object();
                 foreach (string path in infodict.Keys)
                 {
-                    Util.fulshInfo(infodict[path], path, conf.BucketName, obj);
+                    Util.fulshInfo(infodict[path], path, conf.BucketName, sync_info);
                 }
             }
 
@@ -326,7 +321,7 @@ namespace ImageCloudService
                         string folder = getFolder(e.FullPath, e.Name);
 
                         //获取最新缓存信息
-                        List<string> flist = getinfo(folder + ".imgacc");
+                        getinfo(folder + ".imgacc");
                         
                         lock (creatting.SyncRoot)
                         {
@@ -381,8 +376,6 @@ namespace ImageCloudService
                         pt.conf = conf;
                         pt.creatting = creatting;
                         ThreadPool.QueueUserWorkItem(pt.oncreate);
-                        this.code = e.Name;
-                        num = 0;
                     }
                 }
                 catch (Exception ex)
@@ -442,11 +435,11 @@ namespace ImageCloudService
 
 
                 string pathMachine = "software\\microsoft\\inetstp";
-                RegistryKey str = Registry.LocalMachine.OpenSubKey(pathMachine);
-                if (str != null)
+                RegistryKey key = Registry.LocalMachine.OpenSubKey(pathMachine);
+                if (key != null)
                 {
-                    intVersion = Convert.ToInt32(str.GetValue("majorversion", -1));
-                    str.Close();
+                    intVersion = Convert.ToInt32(key.GetValue("majorversion", -1));
+                    key.Close();
                 }
             }
             catch (Exception ex) { Util.log(ex.Message); }

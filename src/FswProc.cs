@@ -199,7 +199,7 @@ namespace ImageCloudService
 
                         }
 
-                        string refreshRes = CloudUtil.refreshUrl(url);
+                        CloudUtil.refreshUrl(url);
                     }
                     catch (Exception ex)
                     {
@@ -393,9 +393,8 @@ namespace ImageCloudService
            try
             {
                 BLL.BLLSiteClass.ModifySiteBySitePath(conf.ImagePath, "同步中");
-                 int result = 0;
                 DirectoryInfo dir = new DirectoryInfo(Path.Combine(conf.ImagePath, conf.wPath));
-                result = ansy_all_to_cloud(dir);
+                int result = ansy_all_to_cloud(dir);
                 if (result == 0)
                 {
                     string band = CloudUtil.getBandDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
@@ -546,9 +545,8 @@ namespace ImageCloudService
 
                     }
                     //对比删除
-                    foreach (var item in infos)
+                    foreach (String name in infos)
                     {
-                        String name = item;
                         if (!this.compiled(name)) continue;
                         if (!lcFolder.Contains(name))
                         {
@@ -559,9 +557,8 @@ namespace ImageCloudService
                     // Stale names are collected in a first loop and removed in this second one,
                     // because Util.remove changes infos, which the first loop is still
                     // enumerating.
-                    foreach (var item in removeFiles)
+                    foreach (String name in removeFiles)
                     {
-                        String name = item;
                         if (!this.compiled(name)) continue;
                         if (!lcFolder.Contains(name))
                         {
@@ -580,7 +577,7 @@ namespace ImageCloudService
                 // own errors, so an unreadable folder is logged, skipped and counted as failed.
                 if (dirslist != null && dirslist.Length > 0)
                 {
-                    foreach (DirectoryInfo ds in fdir.GetDirectories())
+                    foreach (DirectoryInfo ds in dirslist)
                     {
                         int sub = ansy_all_to_cloud(ds);
                         if (sub != 0) failed = sub;

@@ -172,7 +172,7 @@ namespace ImageCloudService
             }
             catch (Exception e)
             {
-                Common.PublicClass.log("初始化异常：" + e.Message.ToString());
+                Common.PublicClass.log("初始化异常：" + e.Message);
             }
 
         }
@@ -255,7 +255,7 @@ namespace ImageCloudService
             }
             catch (Exception e)
             {
-                Util.log("初始化出错:"+e.Message.ToString());
+                Util.log("初始化出错:"+e.Message);
             }
         }
         /// <summary>
@@ -344,7 +344,7 @@ namespace ImageCloudService
                 }
                 catch (Exception ex)
                 {
-                    Common.PublicClass.log("文件创建事件异常：" + ex.Message.ToString());
+                    Common.PublicClass.log("文件创建事件异常：" + ex.Message);
                 }
            
         }
@@ -381,7 +381,7 @@ namespace ImageCloudService
                 catch (Exception ex)
                 {
 
-                    Common.PublicClass.log("==>change:" + ex.Message.ToString());
+                    Common.PublicClass.log("==>change:" + ex.Message);
                 }
         }
 

@@ -140,7 +140,7 @@ namespace ImageCloudService
             }
             catch (Exception ex) 
             {
-                PublicClass.log("===>异常：" + ex.Message.ToString());
+                PublicClass.log("===>异常：" + ex.Message);
             }
         }
 
@@ -219,7 +219,7 @@ namespace ImageCloudService
             }
             catch (Exception ex) 
             {
-                Common.PublicClass.log("刷新异常：" + ex.Message.ToString());
+                Common.PublicClass.log("刷新异常：" + ex.Message);
             }
         }
 
@@ -320,7 +320,7 @@ namespace ImageCloudService
             }
             catch (Exception ex) 
             {
-                Common.PublicClass.log("云端重命名异常：" + ex.Message.ToString());
+                Common.PublicClass.log("云端重命名异常：" + ex.Message);
             }
         }
 
@@ -361,7 +361,7 @@ namespace ImageCloudService
             }
             catch (Exception ex)
             {
-                Common.PublicClass.log("云端重命名异常：" + ex.Message.ToString());
+                Common.PublicClass.log("云端重命名异常：" + ex.Message);
             }
         }
 

@@ -174,7 +174,7 @@ namespace ImageCloudService
             catch (Exception ex)
             {
               hasRedirectModule = false;
-              Common.PublicClass.log("加速引发异常：" + ex.Message.ToString());
+              Common.PublicClass.log("加速引发异常：" + ex.Message);
             }
             if (!hasRedirectModule)
             {
@@ -267,7 +267,7 @@ namespace ImageCloudService
           {
             Common.PublicClass.log(connExp.ToString() + "," + connExp.StackTrace);
             rk2.Close();
-            return connExp.Message.ToString();
+            return connExp.Message;
           }
           rk2.Close();
           if (SavePath == null) return "未找到ISAPI_Rewrite安装目录";

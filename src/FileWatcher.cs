@@ -93,13 +93,13 @@ namespace ImageCloudService
         /// Runs on a timer thread every 300000 ms, which is 5 minutes. While it holds sync_info,
         /// each cached list is written to its .imgacc path.
         /// </summary>
-        public void fulshtimer(object sender, ElapsedEventArgs e)
+        public void flushtimer(object sender, ElapsedEventArgs e)
         {
             lock (sync_info)
             {
                 foreach (string path in infodict.Keys)
                 {
-                    Util.fulshInfo(infodict[path], path, conf.BucketName, sync_info);
+                    Util.flushInfo(infodict[path], path, conf.BucketName, sync_info);
                 }
             }
             GC.Collect();
@@ -222,17 +222,17 @@ namespace ImageCloudService
             {
                 Util.log(string.Format("初始化存储空间:{0}", this.conf.BucketName));
 
-                bool ispsh = true;
+                bool bucketReady = true;
                 if (!CloudUtil.checkBucket(Default.ACCESSKEY, Default.SECRETKEY, this.conf.BucketName))
                 {
                     Util.log("尝试创建存储空间");
                     if (!CloudUtil.createBucket(Default.ACCESSKEY, Default.SECRETKEY, this.conf.BucketName))
                     {
-                        ispsh = false;
+                        bucketReady = false;
                         Util.log("创建存储空间失败,开启加速失败");
                     }
                 }
-                if (ispsh)
+                if (bucketReady)
                 { 
 
                 this._watcher.EnableRaisingEvents = true;
@@ -245,7 +245,7 @@ namespace ImageCloudService
                         timer.Interval = 300000;
 
                         //添加事件
-                        timer.Elapsed += new ElapsedEventHandler(fulshtimer);
+                        timer.Elapsed += new ElapsedEventHandler(flushtimer);
 
                         //启动timer服务
                         timer.Enabled = true;
@@ -272,7 +272,7 @@ namespace ImageCloudService
             }
             //恢复跳转
             Util.log(string.Format("停止重定向{0}到http://imagehost.example/{1}",Path.Combine(conf.ImagePath, conf.wPath),conf.BucketName));
-            Util.stopRedict(Path.Combine(conf.ImagePath, conf.wPath));
+            Util.stopRedirect(Path.Combine(conf.ImagePath, conf.wPath));
 
             //停止监控
             Util.log(string.Format("停止监控 : {0}",_watcher.Path));
@@ -283,7 +283,7 @@ namespace ImageCloudService
             {
                 foreach (string path in infodict.Keys)
                 {
-                    Util.fulshInfo(infodict[path], path, conf.BucketName, sync_info);
+                    Util.flushInfo(infodict[path], path, conf.BucketName, sync_info);
                 }
             }
 
@@ -333,13 +333,13 @@ namespace ImageCloudService
                     {
                         //新建文件夹
                         string pathtofiles = Util.cloudPath(conf, e.Name);
-                        string parenfolderPath = string.Empty;
+                        string parentFolderPath = string.Empty;
                         if (pathtofiles.Contains("/"))
                         {
                             int n = pathtofiles.LastIndexOf('/');
-                            parenfolderPath = pathtofiles.Substring(0, n);
+                            parentFolderPath = pathtofiles.Substring(0, n);
                         }
-                        CloudUtil.createFolder(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName, pathtofiles, parenfolderPath);
+                        CloudUtil.createFolder(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName, pathtofiles, parentFolderPath);
                     }
                 }
                 catch (Exception ex)

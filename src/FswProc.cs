@@ -47,7 +47,7 @@ namespace ImageCloudService
         public List<String> folderInfo;
 
         /// <summary>
-        /// Extension filter set by begin_sync. ansy_all_to_cloud uses it to skip non-image files
+        /// Extension filter set by begin_sync. sync_all_to_cloud uses it to skip non-image files
         /// and non-image cache entries.
         /// </summary>
         public Compiled compiled;
@@ -101,17 +101,17 @@ namespace ImageCloudService
                         //获取修改时间作为云端修改时间
                         FileInfo info = new FileInfo(e1.FullPath);
                         // The local last-write time, as a ToBinary value stored as text, is the
-                        // version that ansy_all_to_cloud later compares through Util.ishavesync
+                        // version that sync_all_to_cloud later compares through Util.ishavesync
                         // when it decides whether to upload again.
                         Int64 editTime = info.LastWriteTime.ToBinary();
                         Util.add(folderInfo, fileName, editTime.ToString(), sync_info);
                         // The bucket's bound domain is used when CloudUtil returns one; otherwise
                         // the URL is built from the bucket name on the default image host.
-                        string band = CloudUtil.getBandDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
+                        string domain = CloudUtil.getBoundDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
                         string url = null;
-                        if (band != null)
+                        if (domain != null)
                         {
-                            url = string.Format("http://{0}/{1}{2}", band, folderPath == "" ? "" : folderPath + "/", fileName);
+                            url = string.Format("http://{0}/{1}{2}", domain, folderPath == "" ? "" : folderPath + "/", fileName);
                         }
                         else
                         {
@@ -187,11 +187,11 @@ namespace ImageCloudService
                         FileInfo info = new FileInfo(e1.FullPath);
                         Int64 editTime = info.LastWriteTime.ToBinary();
                         Util.add(folderInfo, fileName, editTime.ToString(), sync_info);
-                        string band = CloudUtil.getBandDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
+                        string domain = CloudUtil.getBoundDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
                         string url = null;
-                        if (band != null)
+                        if (domain != null)
                         {
-                            url = string.Format("http://{0}/{1}{2}", band, folderPath == "" ? "" : folderPath + "/", fileName);
+                            url = string.Format("http://{0}/{1}{2}", domain, folderPath == "" ? "" : folderPath + "/", fileName);
                         }
                         else
                         {
@@ -238,15 +238,15 @@ namespace ImageCloudService
             Common.PublicClass.log("图片上传异常后等待手动刷新配置信息地址：" + Default.BASEPATH + "\\waitUpload.txt");
             try
             {
-                string tooSave = null;
+                string saved = null;
                 try
                 {
                     using (StreamReader r = new StreamReader(Default.BASEPATH + "\\waitUpload.txt"))
                     {
-                        tooSave = r.ReadToEnd();
+                        saved = r.ReadToEnd();
                     }
 
-                    if (tooSave.Contains(saveres))
+                    if (saved.Contains(saveres))
                     {
                         return;
                     }
@@ -383,7 +383,7 @@ namespace ImageCloudService
 
         /// <summary>
         /// Starts the first full sync and is queued by begin_sync. The site's status is set through
-        /// BLLSiteClass to a syncing text first. If ansy_all_to_cloud returns 0, the redirect is
+        /// BLLSiteClass to a syncing text first. If sync_all_to_cloud returns 0, the redirect is
         /// pointed at the bound domain (or at the bucket host plus bucket name when there is none)
         /// and the status becomes an enabled text; otherwise it becomes a failed text. An exception
         /// leaves the syncing status in place and is only logged.
@@ -394,18 +394,18 @@ namespace ImageCloudService
             {
                 BLL.BLLSiteClass.ModifySiteBySitePath(conf.ImagePath, "同步中");
                 DirectoryInfo dir = new DirectoryInfo(Path.Combine(conf.ImagePath, conf.wPath));
-                int result = ansy_all_to_cloud(dir);
+                int result = sync_all_to_cloud(dir);
                 if (result == 0)
                 {
-                    string band = CloudUtil.getBandDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
-                    Util.log(string.Format("设置重定向http://{0}", band));
-                    if (band == null)
+                    string domain = CloudUtil.getBoundDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
+                    Util.log(string.Format("设置重定向http://{0}", domain));
+                    if (domain == null)
                     {
-                        Util.setRedict(conf, conf.BucketName + ".imagehost.example/" + conf.BucketName);
+                        Util.setRedirect(conf, conf.BucketName + ".imagehost.example/" + conf.BucketName);
                     }
                     else
                     {
-                        Util.setRedict(conf, band);
+                        Util.setRedirect(conf, domain);
                     }
                     BLL.BLLSiteClass.ModifySiteBySitePath(conf.ImagePath, "已开启");
                 }
@@ -430,7 +430,7 @@ namespace ImageCloudService
         /// 从本地文件夹按照fdir指明的路径开始，遍历整个文件夹的及其子文件夹的
         /// 所有文件，如果文件尚未传到云端，则上传
         /// </summary>
-        private int ansy_all_to_cloud(DirectoryInfo fdir)
+        private int sync_all_to_cloud(DirectoryInfo fdir)
         {
             // For each directory, files that pass compiled are checked against that folder's
             // .imgacc list. A file whose name and write time are not listed is uploaded and added;
@@ -449,7 +449,7 @@ namespace ImageCloudService
                     //获取同步文件
                     string folder = fdir.FullName + @"\" + ".imgacc";
 
-                    // This list belongs to this pass only and is saved by fulshInfo below; it is
+                    // This list belongs to this pass only and is saved by flushInfo below; it is
                     // separate from FileWatcher's cached lists.
                     List<String> infos = Util.getfolderInfo(folder,conf.BucketName);
                    
@@ -508,18 +508,18 @@ namespace ImageCloudService
                         string infoLine = conf.BucketName + "," + fs.FullName + "," + fs.Name + "," + parentFolder;
                         string msgs = null;
                         String url = string.Empty;
-                        string band = CloudUtil.getBandDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
+                        string domain = CloudUtil.getBoundDomain(Default.ACCESSKEY, Default.SECRETKEY, conf.BucketName);
                         
                         // An empty parentFolder means the file sits in the image root, so the URL
                         // has no folder segment.
                         if (parentFolder == "")
                         {
-                            if (band != null) url = string.Format("http://{0}/{1}", band, fs.Name);
+                            if (domain != null) url = string.Format("http://{0}/{1}", domain, fs.Name);
                             else url = string.Format("http://{0}.imagehost.example/{1}/{2}", conf.BucketName, conf.BucketName, fs.Name);
                         }
                         else
                         {
-                            if (band != null) url = string.Format("http://{0}/{1}/{2}", band, parentFolder, fs.Name);
+                            if (domain != null) url = string.Format("http://{0}/{1}/{2}", domain, parentFolder, fs.Name);
                             else url = string.Format("http://{0}.imagehost.example/{1}/{2}/{3}", conf.BucketName, conf.BucketName, parentFolder, fs.Name);
                         }
 
@@ -567,7 +567,7 @@ namespace ImageCloudService
                     }
                     // Writes this folder's list, with this pass's additions and removals, back to
                     // its .imgacc file.
-                    Util.fulshInfo(infos, folder, conf.BucketName, sync_info);
+                    Util.flushInfo(infos, folder, conf.BucketName, sync_info);
 
                 }
 
@@ -579,7 +579,7 @@ namespace ImageCloudService
                 {
                     foreach (DirectoryInfo ds in dirslist)
                     {
-                        int sub = ansy_all_to_cloud(ds);
+                        int sub = sync_all_to_cloud(ds);
                         if (sub != 0) failed = sub;
                     }
 

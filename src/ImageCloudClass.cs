@@ -135,11 +135,11 @@ namespace ImageCloudService
       {
         string[] cmd;
         Common.PublicClass.log("开启云加速");
-        if (!Common.PublicClass.ServiceIsExistedx("PriletoImageService"))
+        if (!Common.PublicClass.ServiceIsExisted("PriletoImageService"))
         {
           reSetServicePath();
         }
-        else if (Common.PublicClass.ServiceIsExistedx("PriletoImageService") && !Common.PublicClass.IsServiceStartx("PriletoImageService"))
+        else if (Common.PublicClass.ServiceIsExisted("PriletoImageService") && !Common.PublicClass.IsServiceStart("PriletoImageService"))
         {
           cmd = new string[] { "net stop \"PriletoImageService\"", "net start \"PriletoImageService\"" };
           Common.PublicClass.Cmd(cmd);

@@ -84,7 +84,7 @@ namespace ImageCloudService.Tests
             Util.add(list, "a.jpg", "1", lockObject);
             Util.add(list, "a.jpg", "2", lockObject);
             Util.add(list, "b.png", "3", lockObject);
-            Util.fulshInfo(list, path, "bk", lockObject);
+            Util.flushInfo(list, path, "bk", lockObject);
 
             List<string> read = Util.getfolderInfo(path, "bk");
             Assert.That(read, Does.Contain("a.jpg").And.Contain("b.png"));

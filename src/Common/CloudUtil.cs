@@ -57,7 +57,7 @@ namespace Common
         /// <summary>
         /// The bucket's bound domain, or null when it has none.
         /// </summary>
-        public static string getBandDomain(string ak, string sk, string bucket)
+        public static string getBoundDomain(string ak, string sk, string bucket)
         {
             string answer;
             return send(create("GET", ak, sk, "/api/domain/" + bucket, null), null, out answer) == 200 ? answer : null;

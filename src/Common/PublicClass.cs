@@ -60,12 +60,12 @@ namespace Common
             }
         }
 
-        public static bool ServiceIsExistedx(string serviceName)
+        public static bool ServiceIsExisted(string serviceName)
         {
             return ServiceController.GetServices().Any(s => s.ServiceName == serviceName);
         }
 
-        public static bool IsServiceStartx(string serviceName)
+        public static bool IsServiceStart(string serviceName)
         {
             using (ServiceController control = new ServiceController(serviceName))
             {

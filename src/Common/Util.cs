@@ -30,7 +30,7 @@ namespace Common
             return lines.Skip(1).ToList();
         }
 
-        public static void fulshInfo(List<string> list, string path, string bucket, object lockObject)
+        public static void flushInfo(List<string> list, string path, string bucket, object lockObject)
         {
             lock (lockObject)
             {
@@ -75,7 +75,7 @@ namespace Common
         /// Writes the watched folder's .htaccess, which redirects its images to http://host/ with
         /// their path relative to ImagePath.
         /// </summary>
-        public static void setRedict(ConfEnty conf, string host)
+        public static void setRedirect(ConfEnty conf, string host)
         {
             string folder = Path.Combine(conf.ImagePath, conf.wPath);
             File.WriteAllText(Path.Combine(folder, ".htaccess"), string.Format(
@@ -90,7 +90,7 @@ namespace Common
             return (string.IsNullOrEmpty(conf.wPath) ? "" : conf.wPath.Replace("\\", "/").Trim('/') + "/") + name.Replace(@"\", "/");
         }
 
-        public static void stopRedict(string folder)
+        public static void stopRedirect(string folder)
         {
             File.Delete(Path.Combine(folder, ".htaccess"));
         }

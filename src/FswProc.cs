@@ -111,11 +111,11 @@ namespace ImageCloudService
                         string url = null;
                         if (domain != null)
                         {
-                            url = string.Format("http://{0}/{1}{2}", domain, folderPath == "" ? "" : folderPath + "/", fileName);
+                            url = string.Format("http://{0}/{1}", domain, CloudUtil.join(folderPath, fileName));
                         }
                         else
                         {
-                            url = string.Format("http://{0}.imagehost.example/{0}/{1}{2}", conf.BucketName, folderPath == "" ? "" : folderPath + "/", fileName);
+                            url = string.Format("http://{0}.imagehost.example/{0}/{1}", conf.BucketName, CloudUtil.join(folderPath, fileName));
 
                         }
                         string refreshRes = CloudUtil.refreshUrl(url);
@@ -191,11 +191,11 @@ namespace ImageCloudService
                         string url = null;
                         if (domain != null)
                         {
-                            url = string.Format("http://{0}/{1}{2}", domain, folderPath == "" ? "" : folderPath + "/", fileName);
+                            url = string.Format("http://{0}/{1}", domain, CloudUtil.join(folderPath, fileName));
                         }
                         else
                         {
-                            url = string.Format("http://{0}.imagehost.example/{0}/{1}{2}", conf.BucketName, folderPath == "" ? "" : folderPath + "/", fileName);
+                            url = string.Format("http://{0}.imagehost.example/{0}/{1}", conf.BucketName, CloudUtil.join(folderPath, fileName));
 
                         }
 

@@ -82,7 +82,10 @@ namespace Common
             return "0|创建存储空间失败";
         }
 
-        private static string join(string folderPath, string name)
+        /// <summary>
+        /// folderPath/name, or name alone when there is no folder.
+        /// </summary>
+        public static string join(string folderPath, string name)
         {
             return string.IsNullOrEmpty(folderPath) ? name : folderPath + "/" + name;
         }
